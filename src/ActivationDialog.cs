@@ -66,6 +66,7 @@ public class ActivationDialog : Form
             Location = new Point(24, 100),
             Size = new Size(330, 24),
             ReadOnly = true,
+            Text = LicenseManager.MachineCode,
             BackColor = Color.White,
             TextAlign = HorizontalAlignment.Center,
             Font = new Font("Consolas", 10F, FontStyle.Bold)

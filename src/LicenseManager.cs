@@ -9,7 +9,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using StringTable = App.Resources.Resources2.StringTable;
+using StringTable = App.Resources.StringTable;
 
 namespace ModbusScanner
 {

@@ -7,6 +7,16 @@ using App.Resources;
 namespace ModbusScanner
 {
     /// <summary>
+    /// Interface languages, in the order of the language combo box items.
+    /// </summary>
+    public enum Language
+    {
+        Chinese = 0,
+        English = 1,
+        Russian = 2
+    }
+
+    /// <summary>
     /// 语言管理器 - 管理应用程序的多语言支持（使用嵌入字典）
     /// </summary>
     public static class LocalizationManager

@@ -685,7 +685,7 @@ namespace ModbusScanner
                     if (lblConfigParams != null) lblConfigParams.Text = StringTable.ParamsLabelEnglish();
                     if (btnStartDetection != null) btnStartDetection.Text = StringTable.StartDetectionEnglish();
                     if (btnStopDetection != null) btnStopDetection.Text = StringTable.StopDetectionEnglish();
-                    if (btnRefreshPort != null) btnRefreshPort.Text = "RefreshPort";
+                    if (btnRefreshPort != null) btnRefreshPort.Text = LocalizationManager.GetString("RefreshPort");
                     if (btnCopyResult != null) btnCopyResult.Text = StringTable.CopyResultEnglish();
                     if (btnClearLog != null) btnClearLog.Text = StringTable.ClearLogEnglish();
                     if (lblStatus != null) lblStatus.Text = StringTable.ReadyEnglish();
