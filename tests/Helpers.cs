@@ -95,7 +95,7 @@ public static class Ui
             marshal.CreateControl();
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             ready.Set();
-            Application.Run();
+            while (true) Application.Run(); // a nested main window's loop ends this one when it closes
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
