@@ -15,6 +15,7 @@ run() {
       mono "$0" tests/bin/Release/net48/ModbusScanner.Tests.dll -noshadow -xml "$1" "${@:2}"' "$runner" "$@"
 }
 status=0
+rm -f /tmp/modbus-tests-1.xml /tmp/modbus-tests-2.xml
 run /tmp/modbus-tests-1.xml -notrait Category=FreshMachine || status=1
 run /tmp/modbus-tests-2.xml -trait Category=FreshMachine || status=1
 python3 - <<'PY'

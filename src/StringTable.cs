@@ -321,7 +321,7 @@ namespace App.Resources
         public static string GetString331() => "没有可复制的结果";
         public static string GetString332() => "There is no result to copy";
         public static string GetString333() => "Нет результата для копирования";
-        public static string GetString334() => "接线正常（A 接 A，B 接 B）";
+        public static string GetString334() => "正常（A 接 A，B 接 B）";
         public static string GetString335() => "normal (A to A, B to B)";
         public static string GetString336() => "нормальное (A к A, B к B)";
         public static string GetString337() => "奇校验";
@@ -352,7 +352,7 @@ namespace App.Resources
         public static string GetString362() => "04 读输入寄存器";
         public static string GetString363() => "04 Read input registers";
         public static string GetString364() => "04 Чтение входных регистров";
-        public static string GetString365() => "收发接反（A、B 线对调了，请交换两根线）";
+        public static string GetString365() => "接反了（A、B 线对调，请交换两根线）";
         public static string GetString366() => "reversed (A and B are swapped: exchange the two wires)";
         public static string GetString367() => "перепутано (A и B поменяны местами: поменяйте провода)";
         public static string GetString368() => "RefreshPort";
