@@ -13,6 +13,9 @@ run() {
     export HOME=$(mktemp -d) PTY_LINE_DIR=$(mktemp -d) no_proxy=127.0.0.1,localhost MONO_IOMAP=all
     timeout 1800 xvfb-run -a -s "-screen 0 1024x768x24" env LD_PRELOAD=$PWD/stubs/ptyserial.so \
       mono "$0" tests/bin/Release/net48/ModbusScanner.Tests.dll -noshadow -xml "$1" "${@:2}"' "$runner" "$@"
+  local rc=$?
+  pkill -f "$PWD/stubs/" || true # stand-ins left by a test that did not finish
+  return $rc
 }
 status=0
 rm -f /tmp/modbus-tests-1.xml /tmp/modbus-tests-2.xml

@@ -53,7 +53,7 @@ public sealed class StandIn : IDisposable
             try { using var client = new TcpClient("127.0.0.1", port); break; }
             catch (SocketException) { Thread.Sleep(50); }
         }
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => server.Dispose();
+        AppDomain.CurrentDomain.DomainUnload += (s, e) => server.Dispose();
         return server;
     });
 
@@ -93,9 +93,12 @@ public static class Ui
         {
             marshal = new Control();
             marshal.CreateControl();
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             ready.Set();
-            while (true) Application.Run(); // a nested main window's loop ends this one when it closes
+            while (true) // a nested main window's loop ends this one, and takes its context, when it closes
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                Application.Run();
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
