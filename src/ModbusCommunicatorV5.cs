@@ -72,7 +72,8 @@ namespace ModbusScanner
                 {
                     foreach (var format in LineFormats)
                     {
-                        if (_stopRequested) return Canceled(progress, step, total);
+                        int percent = step * 100 / total;
+                        if (_stopRequested) return Canceled(progress, percent);
                         var candidate = new ModbusSettings
                         {
                             PortName = portName, BaudRate = baud, Parity = format.Parity,
@@ -80,27 +81,28 @@ namespace ModbusScanner
                         };
                         Apply(candidate);
                         Report(progress, LocalizationManager.GetString("ScanTestingSetting",
-                            baud, candidate.DataBits, candidate.ParityString, candidate.StopBits), step * 100 / total);
+                            baud, candidate.DataBits, candidate.ParityString, candidate.StopBits), percent);
 
                         for (int address = FirstAddress; address <= LastAddress; address++)
                         {
-                            if (_stopRequested) return Canceled(progress, step, total);
+                            if (_stopRequested) return Canceled(progress, percent);
                             var reply = Request(candidate, (byte)address, 0x03);
                             if (reply == null) continue;
 
                             candidate.SlaveId = address;
                             candidate.WiringReversed = reply.Value.Inverted;
-                            Report(progress, LocalizationManager.GetString("ScanReplyFrom", address, candidate.ConnectionString), step * 100 / total);
+                            Report(progress, LocalizationManager.GetString("ScanReplyFrom", address, candidate.ConnectionString), percent);
                             if (candidate.WiringReversed)
-                                Report(progress, LocalizationManager.GetString("ScanWiringReversed"), step * 100 / total);
+                                Report(progress, LocalizationManager.GetString("ScanWiringReversed"), percent);
                             if (!confirmWiring(candidate))
                             {
-                                Report(progress, LocalizationManager.GetString("ScanSettingsRejected", candidate.ConnectionString), step * 100 / total);
+                                Report(progress, LocalizationManager.GetString("ScanSettingsRejected", candidate.ConnectionString), percent);
                                 break;
                             }
-                            ListDevices(candidate, progress, deviceDetected, step * 100 / total);
-                            candidate.IsValid = !_stopRequested;
-                            return _stopRequested ? Canceled(progress, step, total) : candidate;
+                            ListDevices(candidate, progress, deviceDetected, percent);
+                            if (_stopRequested) return Canceled(progress, percent);
+                            candidate.IsValid = true;
+                            return candidate;
                         }
                         step++;
                     }
@@ -110,9 +112,9 @@ namespace ModbusScanner
             }
         }
 
-        private ModbusSettings Canceled(IProgress<DetectionProgress> progress, int step, int total)
+        private ModbusSettings Canceled(IProgress<DetectionProgress> progress, int percent)
         {
-            Report(progress, LocalizationManager.GetString("ScanCanceled"), step * 100 / total);
+            Report(progress, LocalizationManager.GetString("ScanCanceled"), percent);
             return new ModbusSettings { PortName = _port?.PortName ?? "" };
         }
 
@@ -128,8 +130,8 @@ namespace ModbusScanner
             {
                 if (address != settings.SlaveId && Request(settings, (byte)address, 0x03) == null) continue;
 
-                Report(progress, LocalizationManager.GetString("ScanProbingFunctions", address),
-                    startPercent + (100 - startPercent) * address / LastAddress);
+                int percent = startPercent + (100 - startPercent) * address / LastAddress;
+                Report(progress, LocalizationManager.GetString("ScanProbingFunctions", address), percent);
                 var functions = new List<byte>();
                 for (byte function = 0x01; function <= 0x04; function++)
                 {
@@ -148,8 +150,7 @@ namespace ModbusScanner
                     SupportedFunctions = functions.ToArray()
                 };
                 found++;
-                Report(progress, LocalizationManager.GetString("ScanDeviceFound", address, device.DeviceDescription),
-                    startPercent + (100 - startPercent) * address / LastAddress);
+                Report(progress, LocalizationManager.GetString("ScanDeviceFound", address, device.DeviceDescription), percent);
                 deviceDetected(device);
             }
             if (!_stopRequested)

@@ -46,7 +46,7 @@ public sealed class StandIn : IDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var server = new StandIn(Start("licence_server.py", port.ToString(), true), "");
-        Environment.SetEnvironmentVariable("MODBUS_SCANNER_API_URL", $"http://127.0.0.1:{port}");
+        Environment.SetEnvironmentVariable(App.Resources.StringTable.ApiBaseUrlVariable(), $"http://127.0.0.1:{port}");
         var watch = Stopwatch.StartNew();
         while (watch.ElapsedMilliseconds < 10000)
         {
