@@ -488,8 +488,8 @@ namespace ModbusScanner
                 if (topBar == null || picQR == null || lblQR == null)
                 {
                     // Fallback: directly set default position within the form
-                    picQR.Location = new Point(650, 8);
-                    lblQR.Location = new Point(650, 92);
+                    if (picQR != null) picQR.Location = new Point(650, 8);
+                    if (lblQR != null) lblQR.Location = new Point(650, 92);
                     return;
                 }
                 int rightMargin = 20;
@@ -551,7 +551,8 @@ namespace ModbusScanner
                     {
                         if (stream != null)
                         {
-                            picQR.Image = Image.FromStream(stream);
+                            // The copy no longer needs the stream, which is disposed below.
+                            using (var image = Image.FromStream(stream)) picQR.Image = new Bitmap(image);
                             picQR.Visible = true;
                             lblQR.Visible = true;
                             picQR.BringToFront();
@@ -579,7 +580,7 @@ namespace ModbusScanner
                         {
                             if (stream != null)
                             {
-                                picQR.Image = Image.FromStream(stream);
+                                using (var image = Image.FromStream(stream)) picQR.Image = new Bitmap(image);
                                 picQR.Visible = true;
                                 picQR.BringToFront();
                                 lblQR.Visible = true;
@@ -612,7 +613,8 @@ namespace ModbusScanner
                     using (var g = Graphics.FromImage(bitmap))
                     {
                         g.Clear(Color.Red);
-                        g.DrawString("ErrorTitle", new Font(StringTable.PlaceholderFontName(), 8F), Brushes.White, 20, 35);
+                        using (var font = new Font(StringTable.PlaceholderFontName(), 8F))
+                            g.DrawString(LocalizationManager.GetString("ErrorTitle"), font, Brushes.White, 20, 35);
                         picQR.Image = (Image)bitmap.Clone();
                     }
                     picQR.Visible = true;

@@ -72,7 +72,7 @@ namespace Launcher
     static class Program
     {
         [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool SetProcessDpiAwarenessContext(int value);
+        private static extern bool SetProcessDpiAwarenessContext(IntPtr value);
 
         [STAThread]
         static void Main()
@@ -89,7 +89,7 @@ namespace Launcher
                 // empty catch keeps the default DPI behaviour. The call's return value is ignored.
                 if (Environment.OSVersion.Version.Major >= 6)
                 {
-                    SetProcessDpiAwarenessContext(-4); // DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2
+                    SetProcessDpiAwarenessContext(new IntPtr(-4)); // DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2
                 }
             }
             catch
