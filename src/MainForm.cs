@@ -234,7 +234,7 @@ namespace ModbusScanner
             };
             
             // Refresh Button
-            var btnRefreshPortLocal = new Button
+            btnRefreshPort = new Button
             {
                 Name = "btnRefreshPort",
                 Text = LocalizationManager.GetString("RefreshPort"),
@@ -242,7 +242,6 @@ namespace ModbusScanner
                 Size = new Size(90, 28),
                 UseVisualStyleBackColor = true
             };
-            btnRefreshPort = btnRefreshPortLocal;
             
             // Language Label and Dropdown
             lblConfigParams = new Label { 
@@ -289,7 +288,7 @@ namespace ModbusScanner
             };
             
             // Start Detection Button
-            var btnStartDetectionLocal = new Button
+            btnStartDetection = new Button
             {
                 Name = "btnStartDetection",
                 Text = StringTable.StartDetectionChinese(),
@@ -300,11 +299,10 @@ namespace ModbusScanner
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat
             };
-            btnStartDetectionLocal.FlatAppearance.BorderSize = 0;
-            btnStartDetection = btnStartDetectionLocal;
+            btnStartDetection.FlatAppearance.BorderSize = 0;
             
             // Stop Detection Button
-            var btnStopDetectionLocal = new Button
+            btnStopDetection = new Button
             {
                 Name = "btnStopDetection",
                 Text = StringTable.StopDetectionChinese(),
@@ -316,22 +314,20 @@ namespace ModbusScanner
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat
             };
-            btnStopDetectionLocal.FlatAppearance.BorderSize = 0;
+            btnStopDetection.FlatAppearance.BorderSize = 0;
             // Starts disabled. Only SetUIState turns it on, and only while a scan runs.
-            btnStopDetection = btnStopDetectionLocal;
             
             // Progress Bar
-            var progressBarLocal = new ProgressBar
+            progressBar = new ProgressBar
             {
                 Name = "progressBar",
                 Location = new Point(10, 88),
                 Size = new Size(560, 22),
                 Style = ProgressBarStyle.Continuous
             };
-            progressBar = progressBarLocal;
             
             // Status Label
-            var lblStatusLocal = new Label
+            lblStatus = new Label
             {
                 Name = "lblStatus",
                 Text = StringTable.ReadyChinese(),
@@ -340,7 +336,6 @@ namespace ModbusScanner
                 ForeColor = Color.FromArgb(0, 122, 255),
                 AutoEllipsis = true
             };
-            lblStatus = lblStatusLocal;
             
             panelTop.Controls.Add(lblConfigPort);
             panelTop.Controls.Add(cmbPort);
@@ -360,14 +355,14 @@ namespace ModbusScanner
             panelTop.Controls.Add(lblQR);
 
             // === 2. Log (Top) ===
-            var grpLogLocal = new GroupBox { 
+            grpLog = new GroupBox { 
                 Name = "grpLog", 
                 Text = StringTable.LogGroupChinese(), 
                 Location = new Point(10, 160), 
                 Size = new Size(810, 200),
                 Font = new Font(StringTable.UiFontName(), 9F, FontStyle.Bold)
             };
-            var txtCopyableLocal = new RichTextBox
+            txtCopyable = new RichTextBox
             {
                 Name = "txtCopyable",
                 Location = new Point(10, 20),
@@ -377,12 +372,10 @@ namespace ModbusScanner
                 Font = new Font(StringTable.MonoFontName(), 9F),
                 ScrollBars = RichTextBoxScrollBars.Vertical
             };
-            grpLogLocal.Controls.Add(txtCopyableLocal);
-            this.grpLog = grpLogLocal;
-            this.txtCopyable = txtCopyableLocal;
+            grpLog.Controls.Add(txtCopyable);
 
             // === 3. Detailed Output (Bottom) ===
-            var grpResultOutLocal = new GroupBox { 
+            grpResultOut = new GroupBox { 
                 Name = "grpResultOut", 
                 Text = StringTable.ResultGroupChinese(), 
                 Location = new Point(10, 370), 
@@ -400,73 +393,66 @@ namespace ModbusScanner
                 ScrollBars = RichTextBoxScrollBars.Vertical
             };
             // Buttons: Copy and Clear (move to bottom-right corner of detailed output panel)
-            var btnCopyResultLocal = new Button { 
+            btnCopyResult = new Button { 
                 Name = "btnCopyResult", 
                 Text = StringTable.CopyResultChinese(), 
                 Location = new Point(596, 198), 
                 Size = new Size(100, 28),
                 UseVisualStyleBackColor = true
             };
-            var btnClearLogLocal = new Button { 
+            btnClearLog = new Button { 
                 Name = "btnClearLog", 
                 Text = StringTable.ClearLogChinese(), 
                 Location = new Point(704, 198), 
                 Size = new Size(96, 28),
                 UseVisualStyleBackColor = true
             };
-            grpResultOutLocal.Controls.Add(txtLog);
-            grpResultOutLocal.Controls.Add(btnCopyResultLocal);
-            grpResultOutLocal.Controls.Add(btnClearLogLocal);
-            
-            this.btnCopyResult = btnCopyResultLocal;
-            this.btnClearLog = btnClearLogLocal;
-            this.grpResultOut = grpResultOutLocal;
+            grpResultOut.Controls.Add(txtLog);
+            grpResultOut.Controls.Add(btnCopyResult);
+            grpResultOut.Controls.Add(btnClearLog);
 
             // === 4. Status Bar ===
             var statusStrip = new StatusStrip() { Name = "statusStrip" };
-            var toolStripStatusLocal = new ToolStripStatusLabel() { 
+            toolStripStatus = new ToolStripStatusLabel() { 
                 Name = "toolStripStatus",
                 Text = StringTable.ReadyChinese(),
                 Spring = true,
                 TextAlign = ContentAlignment.MiddleLeft
             };
-            var slblBuyTrialLocal = new ToolStripStatusLabel() { 
+            slblBuyTrial = new ToolStripStatusLabel() { 
                 Name = "slblBuyTrial",
                 Text = StringTable.TrialVersionChinese(),
                 TextAlign = ContentAlignment.MiddleRight,
                 ForeColor = Color.FromArgb(100,100,100) 
             };
-            this.toolStripStatus = toolStripStatusLocal;
-            this.slblBuyTrial = slblBuyTrialLocal;
 
-            var slblBrandLocal = new ToolStripStatusLabel() {
+            slblBrand = new ToolStripStatusLabel() {
                 Name = "slblBrand",
                 Text = StringTable.ActivateLinkText(),
                 TextAlign = ContentAlignment.MiddleRight,
                 ForeColor = Color.RoyalBlue,
                 IsLink = true
             };
-            slblBrandLocal.Click += (s, e) => ShowActivationDialog();
-            this.slblBrand = slblBrandLocal;
+            slblBrand.Click += (s, e) => ShowActivationDialog();
 
-            statusStrip.Items.Add(toolStripStatusLocal);
-            statusStrip.Items.Add(slblBuyTrialLocal);
-            statusStrip.Items.Add(slblBrandLocal);
+            statusStrip.Items.Add(toolStripStatus);
+            statusStrip.Items.Add(slblBuyTrial);
+            statusStrip.Items.Add(slblBrand);
 
             // Assign to class fields for easy use
             this.topBar = panelTop;
             // The group boxes use absolute positions that start below the 150-pixel top panel (160
             // = 150 + 10). The status strip docks to the bottom by itself.
-            this.Controls.AddRange(new Control[] { panelTop, grpLogLocal, grpResultOutLocal, statusStrip });
+            this.Controls.AddRange(new Control[] { panelTop, grpLog, grpResultOut, statusStrip });
             
             // Bind events
-            btnRefreshPortLocal.Click += (s, e) => InitializePortsComboBox();
+            btnRefreshPort.Click += (s, e) => InitializePortsComboBox();
             // Awaited so the UI thread stays free while the scan runs on a pool thread.
-            btnStartDetectionLocal.Click += async (s, e) => await StartDetectionAsync();
-            btnStopDetectionLocal.Click += BtnStopDetection_Click;
+            btnStartDetection.Click += async (s, e) => await StartDetectionAsync();
+            btnStopDetection.Click += BtnStopDetection_Click;
             cmbParameters.SelectedIndexChanged += CmbParameters_SelectedIndexChanged;
-            btnCopyResultLocal.Click += BtnCopyResult_Click;
-            btnClearLogLocal.Click += (s, e) => { if (txtLog != null) txtLog.Clear(); };
+            btnCopyResult.Click += BtnCopyResult_Click;
+            btnClearLog.Click += (s, e) => { if (txtLog != null) txtLog.Clear(); };
             
             // Passing false skips an immediate layout pass. The alignment call below places the
             // logo instead.
