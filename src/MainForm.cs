@@ -37,14 +37,14 @@ namespace ModbusScanner
         private ProgressBar progressBar;
         private Label lblStatus;
         /// <summary>
-        /// txtLog is the result pane inside grpResultOut. DisplayResult and the device list write
+        /// txtResult is the result pane inside grpResultOut. DisplayResult and the device list write
         /// to it, and the Copy and Clear buttons act on it.
         /// </summary>
-        private RichTextBox txtLog;
+        private RichTextBox txtResult;
         /// <summary>
-        /// txtCopyable is the running log inside grpLog. AddLog(string) appends to it.
+        /// txtLog is the running log inside grpLog. AddLog(string) appends to it.
         /// </summary>
-        private RichTextBox txtCopyable;
+        private RichTextBox txtLog;
         private GroupBox grpLog;
         private GroupBox grpResultOut;
         private ToolStripStatusLabel toolStripStatus;
@@ -52,7 +52,7 @@ namespace ModbusScanner
         private ToolStripStatusLabel slblBrand;
         private PictureBox picQR;
         private Label lblQR;
-        private Button btnClearLog;
+        private Button btnClearResult;
         private Button btnActivate;
         private bool _isDetectionPaused = false;
         private bool _wiringConfirmed = true;
@@ -115,7 +115,7 @@ namespace ModbusScanner
                 };
                 
                 // Clear log at startup
-                if (txtCopyable != null) txtCopyable.Clear();
+                if (txtLog != null) txtLog.Clear();
             }
             catch (Exception ex)
             {
@@ -362,9 +362,9 @@ namespace ModbusScanner
                 Size = new Size(810, 200),
                 Font = new Font(StringTable.UiFontName(), 9F, FontStyle.Bold)
             };
-            txtCopyable = new RichTextBox
+            txtLog = new RichTextBox
             {
-                Name = "txtCopyable",
+                Name = "txtLog",
                 Location = new Point(10, 20),
                 Size = new Size(790, 170),
                 ReadOnly = true,
@@ -372,7 +372,7 @@ namespace ModbusScanner
                 Font = new Font(StringTable.MonoFontName(), 9F),
                 ScrollBars = RichTextBoxScrollBars.Vertical
             };
-            grpLog.Controls.Add(txtCopyable);
+            grpLog.Controls.Add(txtLog);
 
             // === 3. Detailed Output (Bottom) ===
             grpResultOut = new GroupBox { 
@@ -382,9 +382,9 @@ namespace ModbusScanner
                 Size = new Size(810, 240),
                 Font = new Font(StringTable.UiFontName(), 9F, FontStyle.Bold)
             };
-            txtLog = new RichTextBox
+            txtResult = new RichTextBox
             {
-                Name = "txtLog",
+                Name = "txtResult",
                 Location = new Point(10, 20),
                 Size = new Size(790, 172),
                 ReadOnly = true,
@@ -400,16 +400,16 @@ namespace ModbusScanner
                 Size = new Size(100, 28),
                 UseVisualStyleBackColor = true
             };
-            btnClearLog = new Button { 
-                Name = "btnClearLog", 
+            btnClearResult = new Button { 
+                Name = "btnClearResult", 
                 Text = StringTable.ClearLogChinese(), 
                 Location = new Point(704, 198), 
                 Size = new Size(96, 28),
                 UseVisualStyleBackColor = true
             };
-            grpResultOut.Controls.Add(txtLog);
+            grpResultOut.Controls.Add(txtResult);
             grpResultOut.Controls.Add(btnCopyResult);
-            grpResultOut.Controls.Add(btnClearLog);
+            grpResultOut.Controls.Add(btnClearResult);
 
             // === 4. Status Bar ===
             var statusStrip = new StatusStrip() { Name = "statusStrip" };
@@ -452,7 +452,7 @@ namespace ModbusScanner
             btnStopDetection.Click += BtnStopDetection_Click;
             cmbParameters.SelectedIndexChanged += CmbParameters_SelectedIndexChanged;
             btnCopyResult.Click += BtnCopyResult_Click;
-            btnClearLog.Click += (s, e) => { if (txtLog != null) txtLog.Clear(); };
+            btnClearResult.Click += (s, e) => { if (txtResult != null) txtResult.Clear(); };
             
             // Passing false skips an immediate layout pass. The alignment call below places the
             // logo instead.
@@ -659,7 +659,7 @@ namespace ModbusScanner
                     if (btnStopDetection != null) btnStopDetection.Text = StringTable.StopDetectionChinese();
                     if (btnRefreshPort != null) btnRefreshPort.Text = StringTable.RefreshPortChinese();
                     if (btnCopyResult != null) btnCopyResult.Text = StringTable.CopyResultChinese();
-                    if (btnClearLog != null) btnClearLog.Text = StringTable.ClearLogChinese();
+                    if (btnClearResult != null) btnClearResult.Text = StringTable.ClearLogChinese();
                     if (lblStatus != null) lblStatus.Text = StringTable.ReadyChinese();
                     if (slblBuyTrial != null) slblBuyTrial.Text = StringTable.TrialVersionChinese();
                     if (grpLog != null) grpLog.Text = StringTable.LogGroupChinese();
@@ -675,7 +675,7 @@ namespace ModbusScanner
                     if (btnStopDetection != null) btnStopDetection.Text = StringTable.StopDetectionEnglish();
                     if (btnRefreshPort != null) btnRefreshPort.Text = LocalizationManager.GetString("RefreshPort");
                     if (btnCopyResult != null) btnCopyResult.Text = StringTable.CopyResultEnglish();
-                    if (btnClearLog != null) btnClearLog.Text = StringTable.ClearLogEnglish();
+                    if (btnClearResult != null) btnClearResult.Text = StringTable.ClearLogEnglish();
                     if (lblStatus != null) lblStatus.Text = StringTable.ReadyEnglish();
                     if (slblBuyTrial != null) slblBuyTrial.Text = StringTable.TrialVersionEnglish();
                     if (grpLog != null) grpLog.Text = StringTable.LogGroupEnglish();
@@ -691,7 +691,7 @@ namespace ModbusScanner
                     if (btnStopDetection != null) btnStopDetection.Text = StringTable.StopDetectionRussian();
                     if (btnRefreshPort != null) btnRefreshPort.Text = StringTable.RefreshPortRussian();
                     if (btnCopyResult != null) btnCopyResult.Text = StringTable.CopyResultRussian();
-                    if (btnClearLog != null) btnClearLog.Text = StringTable.ClearLogRussian();
+                    if (btnClearResult != null) btnClearResult.Text = StringTable.ClearLogRussian();
                     if (lblStatus != null) lblStatus.Text = StringTable.ReadyRussian();
                     if (slblBuyTrial != null) slblBuyTrial.Text = StringTable.TrialVersionRussian();
                     if (grpLog != null) grpLog.Text = StringTable.LogGroupRussian();
@@ -817,8 +817,8 @@ namespace ModbusScanner
             // Controls are locked before any other state changes, so a second click cannot start
             // another scan.
             SetUIState(detecting: true);
-            if (txtCopyable != null) txtCopyable.Clear();
             if (txtLog != null) txtLog.Clear();
+            if (txtResult != null) txtResult.Clear();
             _isDetecting = true;
             _wiringConfirmed = true;
             _isDetectionPaused = false;
@@ -972,7 +972,7 @@ namespace ModbusScanner
         /// </summary>
         private void PrintDetectedDeviceList(System.Collections.Generic.List<ModbusCommunicatorV5.DetectedDevice> devices)
         {
-            if (txtLog == null) return;
+            if (txtResult == null) return;
             string block = LocalizationManager.GetString("DeviceListTitle") + Environment.NewLine;
             block += LocalizationManager.GetString("DeviceCount", devices.Count) + Environment.NewLine;
             foreach (var d in devices.OrderBy(d => d.SlaveId))
@@ -988,9 +988,9 @@ namespace ModbusScanner
                 }
                 block += Environment.NewLine;
             }
-            txtLog.AppendText(block);
-            txtLog.SelectionStart = txtLog.Text.Length;
-            txtLog.ScrollToCaret();
+            txtResult.AppendText(block);
+            txtResult.SelectionStart = txtResult.Text.Length;
+            txtResult.ScrollToCaret();
         }
 
         private string GetDeviceTypeString(ModbusCommunicatorV5.DeviceType t)
@@ -1043,7 +1043,7 @@ namespace ModbusScanner
             {
                 // Clipboard.SetText throws on an empty string, so empty or whitespace-only text is
                 // reported instead of copied.
-                if (txtLog == null || string.IsNullOrWhiteSpace(txtLog.Text))
+                if (txtResult == null || string.IsNullOrWhiteSpace(txtResult.Text))
                 {
                     AddLog(LocalizationManager.GetString("NoResultToCopy"), Color.DarkOrange);
                     return;
@@ -1051,7 +1051,7 @@ namespace ModbusScanner
 
                 // Needs the STA UI thread this handler runs on. If another process is holding the
                 // clipboard, the call throws and the catch reports it.
-                System.Windows.Forms.Clipboard.SetText(txtLog.Text);
+                System.Windows.Forms.Clipboard.SetText(txtResult.Text);
                 AddLog(LocalizationManager.GetString("ResultCopied"), Color.Green);
             }
             catch (Exception ex)
@@ -1068,14 +1068,14 @@ namespace ModbusScanner
         {
             Action invoker = () =>
             {
-                if (txtCopyable != null)
+                if (txtLog != null)
                 {
-                    txtCopyable.AppendText(message + Environment.NewLine);
-                    txtCopyable.ScrollToCaret(); // Automatically scroll to bottom
+                    txtLog.AppendText(message + Environment.NewLine);
+                    txtLog.ScrollToCaret(); // Automatically scroll to bottom
                 }
             };
 
-            if (txtCopyable != null)
+            if (txtLog != null)
             {
                 if (this.InvokeRequired)
                     this.Invoke(invoker);
@@ -1123,67 +1123,67 @@ namespace ModbusScanner
         /// </summary>
         private void DisplayResult(ModbusSettings settings)
         {
-            if (txtLog == null) return;
-            txtLog.Clear();
+            if (txtResult == null) return;
+            txtResult.Clear();
 
             // Title: Bold + 10pt
-            txtLog.SelectionFont = new System.Drawing.Font(StringTable.UiFontName(), 10F, FontStyle.Bold);
+            txtResult.SelectionFont = new System.Drawing.Font(StringTable.UiFontName(), 10F, FontStyle.Bold);
             // After Clear the caret sits at the end, so the SelectionFont set above applies to the
             // text appended next.
-            txtLog.AppendText(StringTable.ResultHeaderPrefix());
-            txtLog.AppendText(LocalizationManager.GetString("DetectionCompleted"));
-            txtLog.AppendText(StringTable.ResultHeaderSuffix());
+            txtResult.AppendText(StringTable.ResultHeaderPrefix());
+            txtResult.AppendText(LocalizationManager.GetString("DetectionCompleted"));
+            txtResult.AppendText(StringTable.ResultHeaderSuffix());
 
             // Serial port parameters: 9pt
-            txtLog.SelectionFont = new System.Drawing.Font(StringTable.MonoFontName(), 9F, FontStyle.Regular);
-            txtLog.AppendText(LocalizationManager.GetString("SerialPortParameters") + settings.PortName + StringTable.LineEnd());
-            txtLog.AppendText($"{LocalizationManager.GetString("BaudRate")}{settings.BaudRate}{StringTable.LineEnd()}");
-            txtLog.AppendText($"{LocalizationManager.GetString("DataBits")}{settings.DataBits}{StringTable.LineEnd()}");
-            txtLog.AppendText($"{LocalizationManager.GetString("StopBits")}{settings.StopBits}{StringTable.LineEnd()}");
-            txtLog.AppendText($"{LocalizationManager.GetString("ParityCheck")}{settings.ParityString}{StringTable.ParityLineEnd()}");
+            txtResult.SelectionFont = new System.Drawing.Font(StringTable.MonoFontName(), 9F, FontStyle.Regular);
+            txtResult.AppendText(LocalizationManager.GetString("SerialPortParameters") + settings.PortName + StringTable.LineEnd());
+            txtResult.AppendText($"{LocalizationManager.GetString("BaudRate")}{settings.BaudRate}{StringTable.LineEnd()}");
+            txtResult.AppendText($"{LocalizationManager.GetString("DataBits")}{settings.DataBits}{StringTable.LineEnd()}");
+            txtResult.AppendText($"{LocalizationManager.GetString("StopBits")}{settings.StopBits}{StringTable.LineEnd()}");
+            txtResult.AppendText($"{LocalizationManager.GetString("ParityCheck")}{settings.ParityString}{StringTable.ParityLineEnd()}");
             // Parity values other than these five add no description.
             switch (settings.Parity)
             {
                 case Parity.None:
-                    txtLog.AppendText(LocalizationManager.GetString("NoParity"));
+                    txtResult.AppendText(LocalizationManager.GetString("NoParity"));
                     break;
                 case Parity.Odd:
-                    txtLog.AppendText(LocalizationManager.GetString("OddParity"));
+                    txtResult.AppendText(LocalizationManager.GetString("OddParity"));
                     break;
                 case Parity.Even:
-                    txtLog.AppendText(LocalizationManager.GetString("EvenParity"));
+                    txtResult.AppendText(LocalizationManager.GetString("EvenParity"));
                     break;
                 case Parity.Mark:
-                    txtLog.AppendText(LocalizationManager.GetString("MarkParity"));
+                    txtResult.AppendText(LocalizationManager.GetString("MarkParity"));
                     break;
                 case Parity.Space:
-                    txtLog.AppendText(LocalizationManager.GetString("SpaceParity"));
+                    txtResult.AppendText(LocalizationManager.GetString("SpaceParity"));
                     break;
             }
-            txtLog.AppendText(StringTable.ParityBlockEnd());
+            txtResult.AppendText(StringTable.ParityBlockEnd());
 
             // Device and address: Green with rich prompt
-            txtLog.AppendText($"{LocalizationManager.GetString("DecimalAddress")}{settings.SlaveId}{StringTable.AddressLineEnd()}");
+            txtResult.AppendText($"{LocalizationManager.GetString("DecimalAddress")}{settings.SlaveId}{StringTable.AddressLineEnd()}");
             // Red marks reversed wiring and green marks normal wiring. The colour is reset to
             // black right after, so the copyable block below stays black.
-            txtLog.SelectionColor = settings.WiringReversed ? Color.Red : Color.Green;
-            txtLog.AppendText(StringTable.WiringMarker());
-            txtLog.AppendText(LocalizationManager.GetString("WiringReversedHint"));
+            txtResult.SelectionColor = settings.WiringReversed ? Color.Red : Color.Green;
+            txtResult.AppendText(StringTable.WiringMarker());
+            txtResult.AppendText(LocalizationManager.GetString("WiringReversedHint"));
             if (settings.WiringReversed)
-                txtLog.AppendText(LocalizationManager.GetString("ReceiveSendReversedWiring") + StringTable.LineEnd());
+                txtResult.AppendText(LocalizationManager.GetString("ReceiveSendReversedWiring") + StringTable.LineEnd());
             else
-                txtLog.AppendText(LocalizationManager.GetString("NormalSendReceiveWiring") + StringTable.LineEnd());
-            txtLog.SelectionColor = Color.Black;
+                txtResult.AppendText(LocalizationManager.GetString("NormalSendReceiveWiring") + StringTable.LineEnd());
+            txtResult.SelectionColor = Color.Black;
             
             // Add blank line to distinguish between previous and following
-            txtLog.AppendText(StringTable.SectionBreak());
+            txtResult.AppendText(StringTable.SectionBreak());
             
             // Copyable text content (including segment descriptions)
-            txtLog.AppendText(LocalizationManager.GetString(StringTable.CopyableSectionKey()));
-            txtLog.AppendText(LocalizationManager.GetString("SerialPortParameters") + settings.PortName + StringTable.LineEnd());
-            txtLog.AppendText(LocalizationManager.GetString("ConnectionString") + settings.ConnectionString + StringTable.LineEnd());
-            txtLog.AppendText($"{LocalizationManager.GetString("DeviceAddress")}{settings.SlaveId}{StringTable.LineEnd()}");
-            txtLog.AppendText(StringTable.ResultFooter());
+            txtResult.AppendText(LocalizationManager.GetString(StringTable.CopyableSectionKey()));
+            txtResult.AppendText(LocalizationManager.GetString("SerialPortParameters") + settings.PortName + StringTable.LineEnd());
+            txtResult.AppendText(LocalizationManager.GetString("ConnectionString") + settings.ConnectionString + StringTable.LineEnd());
+            txtResult.AppendText($"{LocalizationManager.GetString("DeviceAddress")}{settings.SlaveId}{StringTable.LineEnd()}");
+            txtResult.AppendText(StringTable.ResultFooter());
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

@@ -62,7 +62,7 @@ public class FreshMachineTests
         await Ui.Until(() => dialogs.Seen.Count > 0, 20000);
         Assert.Equal(LocalizationManager.GetString("ActivationTitle") + "|" + LocalizationManager.GetString("ActivationTitle")
             + "|" + LocalizationManager.GetString("TrialExhausted"), dialogs.Seen[0].Split('|').Take(3).Aggregate((a, b) => a + "|" + b));
-        Assert.Equal("", Ui.Field<RichTextBox>(form, "txtCopyable").Text);
+        Assert.Equal("", Ui.Field<RichTextBox>(form, "txtLog").Text);
         Assert.Equal(LocalizationManager.GetString("TrialRemaining", 0), Ui.Field<ToolStripStatusLabel>(form, "toolStripStatus").Text);
     });
 }

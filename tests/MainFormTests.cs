@@ -67,7 +67,7 @@ public class MainFormTests
         string completed = LocalizationManager.GetString("DetectionCompleted");
         await Ui.Until(() => dialogs.Seen.Contains(LocalizationManager.GetString("Success") + "|" + completed));
 
-        string result = Ui.Field<RichTextBox>(form, "txtLog").Text;
+        string result = Ui.Field<RichTextBox>(form, "txtResult").Text;
         Assert.Contains("19200-8E1", result);
         foreach (var part in new[] { "SerialPortParameters", "BaudRate", "ParityCheck", "DecimalAddress" })
             Assert.Contains(LocalizationManager.GetString(part), result);
@@ -88,7 +88,7 @@ public class MainFormTests
         var start = Ui.Field<Button>(form, "btnStartDetection");
         var stop = Ui.Field<Button>(form, "btnStopDetection");
         start.PerformClick();
-        await Ui.Until(() => stop.Enabled && Ui.Field<ProgressBar>(form, "progressBar").Value >= 0 && Ui.Field<RichTextBox>(form, "txtCopyable").Text.Contains("9600"));
+        await Ui.Until(() => stop.Enabled && Ui.Field<ProgressBar>(form, "progressBar").Value >= 0 && Ui.Field<RichTextBox>(form, "txtLog").Text.Contains("9600"));
 
         stop.PerformClick();
         await Ui.Until(() => start.Enabled, 2000);
@@ -100,7 +100,7 @@ public class MainFormTests
     [Fact]
     public void CopyResultPutsTheResultPaneOnTheClipboard() => WithMainForm(async (form, dialogs) =>
     {
-        var pane = Ui.Field<RichTextBox>(form, "txtLog");
+        var pane = Ui.Field<RichTextBox>(form, "txtResult");
         var copy = Ui.Field<Button>(form, "btnCopyResult");
         copy.PerformClick();
         Assert.Equal(LocalizationManager.GetString("NoResultToCopy"), Status(form));
@@ -115,9 +115,9 @@ public class MainFormTests
     [Fact]
     public void ClearEmptiesTheResultPane() => WithMainForm(async (form, dialogs) =>
     {
-        var pane = Ui.Field<RichTextBox>(form, "txtLog");
+        var pane = Ui.Field<RichTextBox>(form, "txtResult");
         pane.Text = "19200-8E1";
-        Ui.Field<Button>(form, "btnClearLog").PerformClick();
+        Ui.Field<Button>(form, "btnClearResult").PerformClick();
         Assert.Equal("", pane.Text);
         await Task.CompletedTask;
     });
