@@ -23,7 +23,7 @@ namespace ModbusScanner
         private ComboBox? cmbPort;
         
         // Combobox for choosing the interface language
-        private ComboBox cmbParameters;
+        private ComboBox cmbLanguage;
         
         // Button to refresh the serial port list
         private Button btnRefreshPort;
@@ -33,7 +33,7 @@ namespace ModbusScanner
         private Button btnStopDetection;
         private Button btnCopyResult;
         private Label lblConfigPort;
-        private Label lblConfigParams;
+        private Label lblConfigLanguage;
         private ProgressBar progressBar;
         private Label lblStatus;
         /// <summary>
@@ -80,7 +80,7 @@ namespace ModbusScanner
                 
                 // Runs after the system language is chosen, so the selected item matches it. The
                 // handler is already bound, so setting SelectedIndex fires
-                // CmbParameters_SelectedIndexChanged and applies the language once.
+                // CmbLanguage_SelectedIndexChanged and applies the language once.
                 InitializeLanguageComboBox();
                 InitializePortsComboBox();
                 // InitializeMainForm read its texts before the language was taken from the system.
@@ -244,16 +244,16 @@ namespace ModbusScanner
             };
             
             // Language Label and Dropdown
-            lblConfigParams = new Label { 
-                Name = "lblConfigParams", 
+            lblConfigLanguage = new Label { 
+                Name = "lblConfigLanguage", 
                 Text = "esc5x", 
                 Location = new Point(395, 15), 
                 Size = new Size(70, 23),
                 AutoSize = false
             };
-            cmbParameters = new ComboBox
+            cmbLanguage = new ComboBox
             {
-                Name = "cmbParameters",
+                Name = "cmbLanguage",
                 Location = new Point(468, 12),
                 Size = new Size(100, 23),
                 DropDownStyle = ComboBoxStyle.DropDownList
@@ -340,8 +340,8 @@ namespace ModbusScanner
             panelTop.Controls.Add(lblConfigPort);
             panelTop.Controls.Add(cmbPort);
             panelTop.Controls.Add(btnRefreshPort);
-            panelTop.Controls.Add(lblConfigParams);
-            panelTop.Controls.Add(cmbParameters);
+            panelTop.Controls.Add(lblConfigLanguage);
+            panelTop.Controls.Add(cmbLanguage);
             
             panelTop.Controls.Add(btnStartDetection);
             panelTop.Controls.Add(btnStopDetection);
@@ -450,7 +450,7 @@ namespace ModbusScanner
             // Awaited so the UI thread stays free while the scan runs on a pool thread.
             btnStartDetection.Click += async (s, e) => await StartDetectionAsync();
             btnStopDetection.Click += BtnStopDetection_Click;
-            cmbParameters.SelectedIndexChanged += CmbParameters_SelectedIndexChanged;
+            cmbLanguage.SelectedIndexChanged += CmbLanguage_SelectedIndexChanged;
             btnCopyResult.Click += BtnCopyResult_Click;
             btnClearResult.Click += (s, e) => { if (txtResult != null) txtResult.Clear(); };
             
@@ -617,26 +617,26 @@ namespace ModbusScanner
 
         private void InitializeLanguageComboBox()
         {
-            if (cmbParameters != null)
+            if (cmbLanguage != null)
             {
-                cmbParameters.Items.Clear();
-                cmbParameters.Items.Add(StringTable.LanguageChinese());
-                cmbParameters.Items.Add(StringTable.LanguageEnglish());
-                cmbParameters.Items.Add(StringTable.LanguageRussian());
+                cmbLanguage.Items.Clear();
+                cmbLanguage.Items.Add(StringTable.LanguageChinese());
+                cmbLanguage.Items.Add(StringTable.LanguageEnglish());
+                cmbLanguage.Items.Add(StringTable.LanguageRussian());
                 // Items are added in the same order as the Language values, so the enum value
                 // doubles as the index: Chinese must be 0, English 1 and Russian 2.
-                cmbParameters.SelectedIndex = (int)LocalizationManager.CurrentLanguage;
+                cmbLanguage.SelectedIndex = (int)LocalizationManager.CurrentLanguage;
             }
         }
 
-        private void CmbParameters_SelectedIndexChanged(object? sender, EventArgs e)
+        private void CmbLanguage_SelectedIndexChanged(object? sender, EventArgs e)
         {
-            if (cmbParameters != null)
+            if (cmbLanguage != null)
             {
                 // The reverse of the cast in InitializeLanguageComboBox, relying on the same item
                 // order. SetUIState disables this box during a scan, so the language cannot change
                 // mid-run.
-                LocalizationManager.CurrentLanguage = (Language)cmbParameters.SelectedIndex;
+                LocalizationManager.CurrentLanguage = (Language)cmbLanguage.SelectedIndex;
                 UpdateUILanguage();
             }
         }
@@ -654,7 +654,7 @@ namespace ModbusScanner
                 case Language.Chinese:
                     this.Text = StringTable.TitleChinese();
                     if (lblConfigPort != null) lblConfigPort.Text = StringTable.PortLabelChinese();
-                    if (lblConfigParams != null) lblConfigParams.Text = "esc5x";
+                    if (lblConfigLanguage != null) lblConfigLanguage.Text = "esc5x";
                     if (btnStartDetection != null) btnStartDetection.Text = StringTable.StartDetectionChinese();
                     if (btnStopDetection != null) btnStopDetection.Text = StringTable.StopDetectionChinese();
                     if (btnRefreshPort != null) btnRefreshPort.Text = StringTable.RefreshPortChinese();
@@ -670,7 +670,7 @@ namespace ModbusScanner
                 case Language.English:
                     this.Text = StringTable.TitleEnglish();
                     if (lblConfigPort != null) lblConfigPort.Text = StringTable.PortLabelEnglish();
-                    if (lblConfigParams != null) lblConfigParams.Text = StringTable.ParamsLabelEnglish();
+                    if (lblConfigLanguage != null) lblConfigLanguage.Text = StringTable.ParamsLabelEnglish();
                     if (btnStartDetection != null) btnStartDetection.Text = StringTable.StartDetectionEnglish();
                     if (btnStopDetection != null) btnStopDetection.Text = StringTable.StopDetectionEnglish();
                     if (btnRefreshPort != null) btnRefreshPort.Text = LocalizationManager.GetString("RefreshPort");
@@ -686,7 +686,7 @@ namespace ModbusScanner
                 case Language.Russian:
                     this.Text = StringTable.TitleRussian();
                     if (lblConfigPort != null) lblConfigPort.Text = StringTable.PortLabelRussian();
-                    if (lblConfigParams != null) lblConfigParams.Text = StringTable.ParamsLabelRussian();
+                    if (lblConfigLanguage != null) lblConfigLanguage.Text = StringTable.ParamsLabelRussian();
                     if (btnStartDetection != null) btnStartDetection.Text = StringTable.StartDetectionRussian();
                     if (btnStopDetection != null) btnStopDetection.Text = StringTable.StopDetectionRussian();
                     if (btnRefreshPort != null) btnRefreshPort.Text = StringTable.RefreshPortRussian();
@@ -917,7 +917,7 @@ namespace ModbusScanner
             if (btnStopDetection != null) btnStopDetection.Enabled = detecting;
             if (cmbPort != null) cmbPort.Enabled = !detecting;
             if (btnRefreshPort != null) btnRefreshPort.Enabled = !detecting;
-            if (cmbParameters != null) cmbParameters.Enabled = !detecting;
+            if (cmbLanguage != null) cmbLanguage.Enabled = !detecting;
             if (slblBrand != null) slblBrand.Enabled = !detecting;
         }
 

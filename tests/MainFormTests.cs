@@ -14,7 +14,7 @@ public class MainFormTests
         using var form = new MainForm();
         form.Show();
         await Task.Delay(200);
-        Ui.Field<ComboBox>(form, "cmbParameters").SelectedIndex = (int)Language.Chinese;
+        Ui.Field<ComboBox>(form, "cmbLanguage").SelectedIndex = (int)Language.Chinese;
         try { await body(form, dialogs); }
         finally { LocalizationManager.CurrentLanguage = Language.Chinese; }
     });
@@ -41,7 +41,7 @@ public class MainFormTests
     [Fact]
     public void TheLanguageBoxSwitchesEveryText() => WithMainForm(async (form, dialogs) =>
     {
-        var box = Ui.Field<ComboBox>(form, "cmbParameters");
+        var box = Ui.Field<ComboBox>(form, "cmbLanguage");
         box.SelectedIndex = 1;
         Assert.Equal((StringTable.TitleEnglish(), StringTable.StartDetectionEnglish(), "Refresh ports", StringTable.LogGroupEnglish()),
             (form.Text, Ui.Field<Button>(form, "btnStartDetection").Text, Ui.Field<Button>(form, "btnRefreshPort").Text, Ui.Field<GroupBox>(form, "grpLog").Text));
