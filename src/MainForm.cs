@@ -49,9 +49,9 @@ namespace ModbusScanner
         private GroupBox grpResultOut;
         private ToolStripStatusLabel toolStripStatus;
         private ToolStripStatusLabel slblBuyTrial;
-        private ToolStripStatusLabel slblBrand;
-        private PictureBox picQR;
-        private Label lblQR;
+        private ToolStripStatusLabel slblActivate;
+        private PictureBox picLogo;
+        private Label lblBrand;
         private Button btnClearResult;
         private Button btnActivate;
         private bool _isDetectionPaused = false;
@@ -86,20 +86,20 @@ namespace ModbusScanner
                 // InitializeMainForm read its texts before the language was taken from the system.
                 // This call rewrites them in the chosen language.
                 UpdateUILanguage();
-                UpdateQRCode();
+                UpdateLogo();
                 // Work that needs a window handle waits for Shown, which is raised once, on first
                 // display. BeginInvoke in the license check needs the handle, and the right
                 // alignment needs the final size.
                 this.Shown += (s, e) => {
                     try
                     {
-                        // Ensure QR code and logo are visible and positioned correctly on first display
-                        if (lblQR != null && picQR != null)
+                        // Ensure the logo and brand label are visible and positioned correctly on first display
+                        if (lblBrand != null && picLogo != null)
                         {
-                            lblQR.Visible = true;
-                            picQR.Visible = true;
-                            lblQR.BringToFront();
-                            picQR.BringToFront();
+                            lblBrand.Visible = true;
+                            picLogo.Visible = true;
+                            lblBrand.BringToFront();
+                            picLogo.BringToFront();
                             LayoutTopBarRightAlign();
                         }
                         UpdateUILanguage();
@@ -260,9 +260,9 @@ namespace ModbusScanner
             };
 
             // PictureBox for logo (top-right)
-            picQR = new PictureBox
+            picLogo = new PictureBox
             {
-                Name = "picQR",
+                Name = "picLogo",
                 Size = new Size(80, 80),
                 Location = new Point(0, 8),
                 SizeMode = PictureBoxSizeMode.StretchImage,
@@ -271,9 +271,9 @@ namespace ModbusScanner
             };
 
             // Brand display below logo (aligned with logo)
-            lblQR = new Label
+            lblBrand = new Label
             {
-                Name = "lblQR",
+                Name = "lblBrand",
                 Text = "Ralbevo",
                 Location = new Point(650, 92),
                 Size = new Size(100, 24),
@@ -348,11 +348,11 @@ namespace ModbusScanner
             panelTop.Controls.Add(progressBar);
             panelTop.Controls.Add(lblStatus);
             
-            // Add QR logo controls
-            panelTop.Controls.Add(picQR);
+            // Add logo controls
+            panelTop.Controls.Add(picLogo);
             // Controls added later sit lower in the z-order, so these two start behind the others.
             // That is why the layout code brings them to the front.
-            panelTop.Controls.Add(lblQR);
+            panelTop.Controls.Add(lblBrand);
 
             // === 2. Log (Top) ===
             grpLog = new GroupBox { 
@@ -426,18 +426,18 @@ namespace ModbusScanner
                 ForeColor = Color.FromArgb(100,100,100) 
             };
 
-            slblBrand = new ToolStripStatusLabel() {
-                Name = "slblBrand",
+            slblActivate = new ToolStripStatusLabel() {
+                Name = "slblActivate",
                 Text = StringTable.ActivateLinkText(),
                 TextAlign = ContentAlignment.MiddleRight,
                 ForeColor = Color.RoyalBlue,
                 IsLink = true
             };
-            slblBrand.Click += (s, e) => ShowActivationDialog();
+            slblActivate.Click += (s, e) => ShowActivationDialog();
 
             statusStrip.Items.Add(toolStripStatus);
             statusStrip.Items.Add(slblBuyTrial);
-            statusStrip.Items.Add(slblBrand);
+            statusStrip.Items.Add(slblActivate);
 
             // Assign to class fields for easy use
             this.topBar = panelTop;
@@ -457,7 +457,7 @@ namespace ModbusScanner
             // Passing false skips an immediate layout pass. The alignment call below places the
             // logo instead.
             this.ResumeLayout(false);
-            // Ensure QR code stays right-most and aligned
+            // Ensure the logo stays right-most and aligned
             LayoutTopBarRightAlign();
         }
         
@@ -471,28 +471,28 @@ namespace ModbusScanner
         {
             try
             {
-                if (topBar == null || picQR == null || lblQR == null)
+                if (topBar == null || picLogo == null || lblBrand == null)
                 {
                     // Fallback: directly set default position within the form
-                    if (picQR != null) picQR.Location = new Point(650, 8);
-                    if (lblQR != null) lblQR.Location = new Point(650, 92);
+                    if (picLogo != null) picLogo.Location = new Point(650, 8);
+                    if (lblBrand != null) lblBrand.Location = new Point(650, 92);
                     return;
                 }
                 int rightMargin = 20;
                 int padRight = topBar.Padding.Right;
-                int x = topBar.Width - rightMargin - picQR.Width - padRight;
+                int x = topBar.Width - rightMargin - picLogo.Width - padRight;
                 // Ensure not negative
                 x = Math.Max(x, 0);
-                picQR.Location = new Point(x, picQR.Location.Y);
+                picLogo.Location = new Point(x, picLogo.Location.Y);
                 // Center brand text below logo
-                int brandX = x + (picQR.Width - lblQR.Width) / 2;
-                int brandY = picQR.Bottom + 4;
+                int brandX = x + (picLogo.Width - lblBrand.Width) / 2;
+                int brandY = picLogo.Bottom + 4;
                 // Keep within bounds
-                brandX = Math.Max(0, Math.Min(brandX, topBar.Width - lblQR.Width - 20));
-                lblQR.Location = new Point(brandX, brandY);
+                brandX = Math.Max(0, Math.Min(brandX, topBar.Width - lblBrand.Width - 20));
+                lblBrand.Location = new Point(brandX, brandY);
                 // Keep at front
-                picQR.BringToFront();
-                lblQR.BringToFront();
+                picLogo.BringToFront();
+                lblBrand.BringToFront();
             }
             catch (Exception ex)
             {
@@ -500,8 +500,8 @@ namespace ModbusScanner
                 // Resize.
                 AddLog(LocalizationManager.GetString("LayoutAdjustmentFailed") + ": " + ex.Message);
                 // Fallback default position
-                picQR.Location = new Point(650, 8);
-                lblQR.Location = new Point(650, 92);
+                picLogo.Location = new Point(650, 8);
+                lblBrand.Location = new Point(650, 92);
             }
         }
 
@@ -509,7 +509,7 @@ namespace ModbusScanner
         /// Loads the first embedded image resource into the logo box. The fixed names further down
         /// are tried only when no resource name ends in .jpg, .jpeg or .png.
         /// </summary>
-        private void UpdateQRCode()
+        private void UpdateLogo()
         {
             try
             {
@@ -538,18 +538,18 @@ namespace ModbusScanner
                         if (stream != null)
                         {
                             // The copy no longer needs the stream, which is disposed below.
-                            using (var image = Image.FromStream(stream)) picQR.Image = new Bitmap(image);
-                            picQR.Visible = true;
-                            lblQR.Visible = true;
-                            picQR.BringToFront();
-                            lblQR.BringToFront();
+                            using (var image = Image.FromStream(stream)) picLogo.Image = new Bitmap(image);
+                            picLogo.Visible = true;
+                            lblBrand.Visible = true;
+                            picLogo.BringToFront();
+                            lblBrand.BringToFront();
                             // Use transparent background for logo
-                            picQR.BackColor = Color.Transparent;
-                            lblQR.BackColor = Color.Transparent;
+                            picLogo.BackColor = Color.Transparent;
+                            lblBrand.BackColor = Color.Transparent;
                             LayoutTopBarRightAlign();
                             // Repaint once to avoid text overlay remnants
-                            lblQR.Invalidate();
-                            picQR.Invalidate();
+                            lblBrand.Invalidate();
+                            picLogo.Invalidate();
                             return;
                         }
                     }
@@ -566,18 +566,18 @@ namespace ModbusScanner
                         {
                             if (stream != null)
                             {
-                                using (var image = Image.FromStream(stream)) picQR.Image = new Bitmap(image);
-                                picQR.Visible = true;
-                                picQR.BringToFront();
-                                lblQR.Visible = true;
-                                lblQR.BringToFront();
+                                using (var image = Image.FromStream(stream)) picLogo.Image = new Bitmap(image);
+                                picLogo.Visible = true;
+                                picLogo.BringToFront();
+                                lblBrand.Visible = true;
+                                lblBrand.BringToFront();
                                 // Use transparent background for logo
-                                picQR.BackColor = Color.Transparent;
-                                lblQR.BackColor = Color.Transparent;
+                                picLogo.BackColor = Color.Transparent;
+                                lblBrand.BackColor = Color.Transparent;
                                 LayoutTopBarRightAlign();
                                 // Repaint once to avoid text overlay remnants
-                                lblQR.Invalidate();
-                                picQR.Invalidate();
+                                lblBrand.Invalidate();
+                                picLogo.Invalidate();
                                 return;
                             }
                         }
@@ -586,7 +586,7 @@ namespace ModbusScanner
                 }
                 
                 // If logo not found, clear
-                picQR.Image = null;
+                picLogo.Image = null;
             }
             catch (Exception)
             {
@@ -601,16 +601,16 @@ namespace ModbusScanner
                         g.Clear(Color.Red);
                         using (var font = new Font(StringTable.PlaceholderFontName(), 8F))
                             g.DrawString(LocalizationManager.GetString("ErrorTitle"), font, Brushes.White, 20, 35);
-                        picQR.Image = (Image)bitmap.Clone();
+                        picLogo.Image = (Image)bitmap.Clone();
                     }
-                    picQR.Visible = true;
+                    picLogo.Visible = true;
                     // The brand label stays hidden while the placeholder shows.
-                    lblQR.Visible = false;
+                    lblBrand.Visible = false;
                 }
                 catch
                 {
-                    picQR.Visible = false;
-                    lblQR.Visible = false;
+                    picLogo.Visible = false;
+                    lblBrand.Visible = false;
                 }
             }
         }
@@ -664,7 +664,7 @@ namespace ModbusScanner
                     if (slblBuyTrial != null) slblBuyTrial.Text = StringTable.TrialVersionChinese();
                     if (grpLog != null) grpLog.Text = StringTable.LogGroupChinese();
                     if (grpResultOut != null) grpResultOut.Text = StringTable.ResultGroupChinese();
-                    if (lblQR != null) lblQR.Text = "Ralbevo";
+                    if (lblBrand != null) lblBrand.Text = "Ralbevo";
                     break;
                     
                 case Language.English:
@@ -680,7 +680,7 @@ namespace ModbusScanner
                     if (slblBuyTrial != null) slblBuyTrial.Text = StringTable.TrialVersionEnglish();
                     if (grpLog != null) grpLog.Text = StringTable.LogGroupEnglish();
                     if (grpResultOut != null) grpResultOut.Text = StringTable.ResultGroupEnglish();
-                    if (lblQR != null) lblQR.Text = StringTable.BrandEnglish();
+                    if (lblBrand != null) lblBrand.Text = StringTable.BrandEnglish();
                     break;
                     
                 case Language.Russian:
@@ -696,7 +696,7 @@ namespace ModbusScanner
                     if (slblBuyTrial != null) slblBuyTrial.Text = StringTable.TrialVersionRussian();
                     if (grpLog != null) grpLog.Text = StringTable.LogGroupRussian();
                     if (grpResultOut != null) grpResultOut.Text = StringTable.ResultGroupRussian();
-                    if (lblQR != null) lblQR.Text = StringTable.BrandRussian();
+                    if (lblBrand != null) lblBrand.Text = StringTable.BrandRussian();
                     break;
             }
             // Re-reads the license so the status bar text follows the new language.
@@ -726,10 +726,10 @@ namespace ModbusScanner
                 }
             }
 
-            if (slblBrand != null)
+            if (slblActivate != null)
             {
-                slblBrand.Text = isLicensed ? LocalizationManager.GetString("ActivateButton") : LocalizationManager.GetString("BuyButton");
-                slblBrand.Visible = true;
+                slblActivate.Text = isLicensed ? LocalizationManager.GetString("ActivateButton") : LocalizationManager.GetString("BuyButton");
+                slblActivate.Visible = true;
             }
         }
 
@@ -918,7 +918,7 @@ namespace ModbusScanner
             if (cmbPort != null) cmbPort.Enabled = !detecting;
             if (btnRefreshPort != null) btnRefreshPort.Enabled = !detecting;
             if (cmbLanguage != null) cmbLanguage.Enabled = !detecting;
-            if (slblBrand != null) slblBrand.Enabled = !detecting;
+            if (slblActivate != null) slblActivate.Enabled = !detecting;
         }
 
         /// <summary>

@@ -131,7 +131,7 @@ public class MainFormTests
             await Ui.Until(() => { lock (StandIn.LicenceRequests) return StandIn.LicenceRequests.Any(l => l.Contains("/trial/status")); }, 20000);
             await Ui.Until(() => Ui.Field<ToolStripStatusLabel>(form, "toolStripStatus").Text
                 == LocalizationManager.GetString("TrialRemaining", LicenseManager.GetRemainingTrialCount()), 5000);
-            Assert.Equal(LocalizationManager.GetString("BuyButton"), Ui.Field<ToolStripStatusLabel>(form, "slblBrand").Text);
+            Assert.Equal(LocalizationManager.GetString("BuyButton"), Ui.Field<ToolStripStatusLabel>(form, "slblActivate").Text);
         });
     }
 }
