@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO.Ports;
 using System.Linq;
@@ -6,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using App.Resources;
-using ModbusScanner;
 
 namespace ModbusScanner
 {
@@ -63,7 +63,7 @@ namespace ModbusScanner
         /// the scan's await resumes on that same thread, so it needs no lock. It is cleared at the
         /// start of every scan.
         /// </summary>
-        private readonly System.Collections.Generic.List<ModbusCommunicatorV5.DetectedDevice> _detectedDeviceList = new();
+        private readonly List<ModbusCommunicatorV5.DetectedDevice> _detectedDeviceList = new();
 
         public MainForm()
         {
@@ -488,7 +488,7 @@ namespace ModbusScanner
                 int brandX = x + (picLogo.Width - lblBrand.Width) / 2;
                 int brandY = picLogo.Bottom + 4;
                 // Keep within bounds
-                brandX = Math.Max(0, Math.Min(brandX, topBar.Width - lblBrand.Width - 20));
+                brandX = Math.Max(0, Math.Min(brandX, topBar.Width - lblBrand.Width - rightMargin));
                 lblBrand.Location = new Point(brandX, brandY);
                 // Keep at front
                 picLogo.BringToFront();
@@ -970,7 +970,7 @@ namespace ModbusScanner
         /// Appends to the result pane without clearing it. OrderBy sorts a copy, so the list itself
         /// keeps detection order.
         /// </summary>
-        private void PrintDetectedDeviceList(System.Collections.Generic.List<ModbusCommunicatorV5.DetectedDevice> devices)
+        private void PrintDetectedDeviceList(List<ModbusCommunicatorV5.DetectedDevice> devices)
         {
             if (txtResult == null) return;
             string block = LocalizationManager.GetString("DeviceListTitle") + Environment.NewLine;
@@ -1031,7 +1031,7 @@ namespace ModbusScanner
             _manualStopRequested = true; // Upper logic branches to unified stop state
             _modbusCommunicator.StopDetection();
             AddLog(LocalizationManager.GetString("DetectionCanceled"));
-            AddLog(LocalizationManager.GetString("DetectionCanceled"), System.Drawing.Color.Orange);
+            AddLog(LocalizationManager.GetString("DetectionCanceled"), Color.Orange);
         }
         
         /// <summary>
@@ -1051,7 +1051,7 @@ namespace ModbusScanner
 
                 // Needs the STA UI thread this handler runs on. If another process is holding the
                 // clipboard, the call throws and the catch reports it.
-                System.Windows.Forms.Clipboard.SetText(txtResult.Text);
+                Clipboard.SetText(txtResult.Text);
                 AddLog(LocalizationManager.GetString("ResultCopied"), Color.Green);
             }
             catch (Exception ex)
@@ -1127,7 +1127,7 @@ namespace ModbusScanner
             txtResult.Clear();
 
             // Title: Bold + 10pt
-            txtResult.SelectionFont = new System.Drawing.Font(StringTable.UiFontName(), 10F, FontStyle.Bold);
+            txtResult.SelectionFont = new Font(StringTable.UiFontName(), 10F, FontStyle.Bold);
             // After Clear the caret sits at the end, so the SelectionFont set above applies to the
             // text appended next.
             txtResult.AppendText(StringTable.ResultHeaderPrefix());
@@ -1135,7 +1135,7 @@ namespace ModbusScanner
             txtResult.AppendText(StringTable.ResultHeaderSuffix());
 
             // Serial port parameters: 9pt
-            txtResult.SelectionFont = new System.Drawing.Font(StringTable.MonoFontName(), 9F, FontStyle.Regular);
+            txtResult.SelectionFont = new Font(StringTable.MonoFontName(), 9F, FontStyle.Regular);
             txtResult.AppendText(LocalizationManager.GetString("SerialPortParameters") + settings.PortName + StringTable.LineEnd());
             txtResult.AppendText($"{LocalizationManager.GetString("BaudRate")}{settings.BaudRate}{StringTable.LineEnd()}");
             txtResult.AppendText($"{LocalizationManager.GetString("DataBits")}{settings.DataBits}{StringTable.LineEnd()}");

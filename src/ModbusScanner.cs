@@ -100,7 +100,7 @@ namespace Launcher
             // 添加全局异常处理
             try
             {
-                Application.Run(new ModbusScanner.MainForm());
+                Application.Run(new MainForm());
             }
             catch (Exception ex)
             {
