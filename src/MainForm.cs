@@ -1028,7 +1028,7 @@ namespace ModbusScanner
         private void BtnStopDetection_Click(object? sender, EventArgs e)
         {
             _isDetecting = false; // Direct stop
-            _manualStopRequested = true; // Upper logic branches to unified stop state
+            _manualStopRequested = true; // StartDetectionAsync takes its stop branch when the scan returns
             _modbusCommunicator.StopDetection();
             AddLog(LocalizationManager.GetString("DetectionCanceled"));
             AddLog(LocalizationManager.GetString("DetectionCanceled"), Color.Orange);
@@ -1095,7 +1095,7 @@ namespace ModbusScanner
                 if (lblStatus != null)
                 {
                     lblStatus.Text = message;
-                    lblStatus.ForeColor = color; // Unified: Use label color as status change indicator
+                    lblStatus.ForeColor = color; // The label colour marks the kind of status
                 }
             };
             
